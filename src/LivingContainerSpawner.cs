@@ -24,7 +24,7 @@ public static class LivingContainerSpawner
     // [LC][Watcher-Verbose]
     // [LC][State]
     // =========================
-    private static void Log(string msg) { if (!DevLog.Enabled) return; Magic_Supremacy.Magic_SupremacyPlugin.LogInfo("[LC] " + msg); }
+    private static void Log(string msg) { if (!DevLog.Enabled) return; Magic_Supremacy.Magic_SupremacyPlugin.Magic_SupremacyLogger.LogInfo("[LC] " + msg); }
     private static void LogTimers(string msg) { if (!DevLog.Enabled || !DevLog.SpawnTimers) return; Log("[Timing] " + msg); }
     private static void LogSpawn(string msg) { if (!DevLog.Enabled || !DevLog.SpawnAttempts) return; Log("[Spawn] " + msg); }
     private static void LogDed(string msg) { if (!DevLog.Enabled || !DevLog.Dedicated) return; Log("[Dedicated] " + msg); }

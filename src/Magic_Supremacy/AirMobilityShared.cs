@@ -4,6 +4,19 @@ using UnityEngine;
 
 namespace Magic_Supremacy
 {
+    public enum AirMobilityMode
+    {
+        VerticalBoost,
+        ForwardDashAir
+    }
+
+    public enum AirMobilityDirectionMode
+    {
+        LookDirection,
+        MoveDirection,
+        CharacterForward
+    }
+
     /// <summary>
     /// Settings for one air ability. Strings default to empty rather than null. A new def requires
     /// a jump release and has 0.05 minimum airborne times; DashWallBuffer and

@@ -143,8 +143,9 @@ public class Magic_SupremacyPlugin : BaseUnityPlugin
 		// Initialize living container config
 		LivingContainerConfig.Init(Config, ConfigSync);
 
-		// Must be set before the first BuildPiece is constructed below, because each piece checks
-		// this flag when it sets up its generated config entries.
+		// Must be set before the first Item and BuildPiece are constructed below, because each one
+		// checks this flag when it sets up its generated config entries.
+		Item.ConfigurationEnabled = EnableGeneratedConfigs;
 		BuildPiece.ConfigurationEnabled = EnableGeneratedConfigs;
 
 		// Initialize custom equipment slot
@@ -733,7 +734,7 @@ public class Magic_SupremacyPlugin : BaseUnityPlugin
 
 		var pageArcane_DO = new Item("magic_supremacy", "PageArcane_DO") 
 		{
-			Trade = { RequiredGlobalKey = "defeated_eikthyr", Trader = Trader.Haldor, Price = 200 },
+			Trade = { RequiredGlobalKey = "defeated_eikthyr", Trader = ItemManager.Trader.Haldor, Price = 200 },
 			CraftAmount = 1,
 		};
 		// Page drop chances go down to 0.001f, which is 0.1%. The tomes need 4 to 10 pages each,
@@ -1765,18 +1766,6 @@ public class Magic_SupremacyPlugin : BaseUnityPlugin
 		bool synchronizedSetting = true) =>
 		config(group, name, value, new ConfigDescription(description), synchronizedSetting);
 
-	/// <summary>
-	/// Read by name by the configuration manager, so these field names must not change. The
-	/// attribute stops code-analysis tools from reporting the fields as unused.
-	/// </summary>
-	private class ConfigurationManagerAttributes
-	{
-		[UsedImplicitly] public int? Order;
-		[UsedImplicitly] public bool? Browsable;
-		[UsedImplicitly] public string? Category;
-		[UsedImplicitly] public Action<ConfigEntryBase>? CustomDrawer;
-	}
-
 	#endregion
 
 	/// <summary>
@@ -1802,7 +1791,7 @@ public class Magic_SupremacyPlugin : BaseUnityPlugin
 	/// be added here, or it will not fit the extra slot and will not be found by
 	/// GetEquippedTomeItem. Items with no drop prefab return false instead of throwing.
 	/// </summary>
-	private static bool IsTomeItem(ItemDrop.ItemData item)
+	internal static bool IsTomeItem(ItemDrop.ItemData item)
 	{
 		if (item == null || item.m_dropPrefab == null)
 		{
@@ -1819,4 +1808,19 @@ public class Magic_SupremacyPlugin : BaseUnityPlugin
 			_ => false
 		};
 	}
+}
+
+/// <summary>
+/// Read by name by the configuration manager, so these field names must not change. The
+/// attribute stops code-analysis tools from reporting the fields as unused.
+/// </summary>
+internal class ConfigurationManagerAttributes
+{
+	[UsedImplicitly] public int? Order;
+	[UsedImplicitly] public bool? Browsable;
+	[UsedImplicitly] public string? Category;
+	[UsedImplicitly] public Action<ConfigEntryBase>? CustomDrawer;
+	[UsedImplicitly] public string? DispName;
+	[UsedImplicitly] public bool? HideDefaultButton;
+	[UsedImplicitly] public bool? HideSettingName;
 }

@@ -47,7 +47,7 @@ namespace Magic_Supremacy
 
         internal static void Init(Harmony harmony)
         {
-            harmony.PatchAll(typeof(ObjectDBPatch));
+            harmony.CreateClassProcessor(typeof(ObjectDBPatch)).Patch();
         }
 
         [HarmonyPatch(typeof(ObjectDB), "Awake")]
