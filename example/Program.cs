@@ -13,11 +13,22 @@ if (args.Length > 0) Paths.BepInExRootPath = Path.GetFullPath(args[0]);
 // The mod loader: finds the [BepInPlugin] class and starts it (its Awake runs).
 Chainloader.LoadPlugins(typeof(Magic_Supremacy.Magic_SupremacyPlugin).Assembly);
 
-// The game: its prefab scene and item database wake, then a local player spawns.
+// The game: a local world (this process is its server), its prefab scene and item database,
+// then the local player spawns from the parts of the game's player prefab.
+new GameObject("_ZNet").AddComponent<ZNet>();
 new GameObject("_NetScene").AddComponent<ZNetScene>();
-new GameObject("_GameMain").AddComponent<ObjectDB>();
-Player player = new GameObject("Player").AddComponent<Player>();
-Player.m_localPlayer = player;
+var main = new GameObject("_GameMain");
+main.AddComponent<ObjectDB>();
+main.AddComponent<ZoneSystem>();
+main.AddComponent<Hud>();
+main.AddComponent<MessageHud>();
+var body = new GameObject("Player");
+body.AddComponent<Rigidbody>();
+body.AddComponent<CapsuleCollider>();
+body.AddComponent<ZNetView>();
+body.AddComponent<ZSyncAnimation>();
+body.AddComponent<CharacterAnimEvent>();
+Player.m_localPlayer = body.AddComponent<Player>();
 Engine.RunFrames(100);
 Console.WriteLine($"ObjectDB holds {ObjectDB.instance.m_items.Count} items and {ObjectDB.instance.m_recipes.Count} recipes; " +
 	$"ZNetScene holds {ZNetScene.instance.m_prefabs.Count} prefabs.");

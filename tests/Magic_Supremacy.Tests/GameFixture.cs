@@ -26,6 +26,8 @@ public sealed class GameFixture
 		"[Content - Building]\nEnable Magic Weaver Extensions = Off\n";
 
 	public Magic_SupremacyPlugin Plugin { get; }
+	/// <summary>This process is the server of a local game.</summary>
+	public ZNet Net { get; }
 
 	public GameFixture()
 	{
@@ -37,8 +39,41 @@ public sealed class GameFixture
 		Chainloader.PluginInfos[azu] = new PluginInfo(new BepInPlugin(azu, "AzuExtendedPlayerInventory", "1.0.0"));
 		UnityEngine.Random.InitState(1);
 		Plugin = (Magic_SupremacyPlugin)Chainloader.LoadPlugins(typeof(Magic_SupremacyPlugin).Assembly).Single();
+		Net = new GameObject("_ZNet").AddComponent<ZNet>();
 		new GameObject("_NetScene").AddComponent<ZNetScene>();
-		new GameObject("_GameMain").AddComponent<ObjectDB>();
+		var main = new GameObject("_GameMain");
+		main.AddComponent<ObjectDB>();
+		main.AddComponent<ZoneSystem>();
+		main.AddComponent<Chat>();
+		main.AddComponent<EnvMan>();
+		main.AddComponent<Hud>();
+		main.AddComponent<MessageHud>();
+		main.AddComponent<Minimap>();
+		main.AddComponent<InventoryGui>();
+		WorldGenerator.instance = new WorldGenerator();
+	}
+
+	/// <summary>A player as the game's player prefab makes one: body, collider, network view, animation.</summary>
+	public static Player SpawnPlayer(Vector3 position, bool local = true)
+	{
+		var go = new GameObject("Player");
+		go.transform.position = position;
+		go.AddComponent<Rigidbody>();
+		go.AddComponent<CapsuleCollider>();
+		go.AddComponent<ZNetView>();
+		go.AddComponent<ZSyncAnimation>();
+		go.AddComponent<CharacterAnimEvent>();
+		Player player = go.AddComponent<Player>();
+		if (local) Player.m_localPlayer = player;
+		return player;
+	}
+
+	/// <summary>Gives the player an item of the ObjectDB and equips it.</summary>
+	public static ItemDrop.ItemData Equip(Player player, string prefabName)
+	{
+		ItemDrop.ItemData item = player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefabName), 1);
+		player.EquipItem(item);
+		return item;
 	}
 
 	public ConfigEntryBase Entry(string section, string key) => Plugin.Config[new ConfigDefinition(section, key)];
