@@ -18,7 +18,7 @@ public static class RecipeResourceFallback
 		{ "CoarseThread_DO", "LinenThread" },
 		{ "FittingsBlackmetal_DO", "BlackMetal" },
 		{ "FittingsBronze_DO", "Bronze" },
-		{ "FittingsFlametal_DO", "Flametal" },
+		{ "FittingsFlametal_DO", "FlametalNew" },
 		{ "LeatherFrosted_DO", "WolfPelt" },
 		{ "LeatherGreased_DO", "TrollHide" },
 		{ "LeatherResined_DO", "TrollHide" },

@@ -46,12 +46,6 @@ public static class CustomSlotSystem
 			return;
 		}
 
-		ItemDrop.ItemData? previous = GetTome(__instance);
-		if (previous != null && previous != item)
-		{
-			__instance.UnequipItem(previous, false);
-		}
-
 		__state = (true, __instance.m_utilityItem);
 		__instance.m_utilityItem = null;
 	}
@@ -66,6 +60,13 @@ public static class CustomSlotSystem
 
 		if (__result)
 		{
+			// Only once the new tome is in does the one in the slot come off.
+			ItemDrop.ItemData? previous = GetTome(__instance);
+			if (previous != null && previous != item)
+			{
+				__instance.UnequipItem(previous, false);
+			}
+
 			TomeSlots[__instance] = item;
 		}
 

@@ -10,7 +10,6 @@ namespace Magic_Supremacy
     public class InspirationSystemUI : MonoBehaviour
     {
         private const float BaseIconSize = 32f;
-        private const string IconAssetName = "SE_Inspiration_DO";
 
         private static InspirationSystemUI? _instance;
 
@@ -42,7 +41,7 @@ namespace Magic_Supremacy
             float size = BaseIconSize * InspirationSystemConfigs.GetUiIconScale();
             float x = InspirationSystemConfigs.GetUiPosX();
             float y = Screen.height - InspirationSystemConfigs.GetUiPosY() - size;
-            StatusEffect? icon = Magic_SupremacyPlugin.MainAssetBundle?.LoadAsset<StatusEffect>(IconAssetName);
+            StatusEffect? icon = InspirationSystem.GetVisualStatusEffect();
             GUI.DrawTexture(new Rect(x, y, size, size), icon?.m_icon?.texture);
 
             string? text = FormatProgress(data, InspirationSystemConfigs.GetUiProgressTextMode());

@@ -50,6 +50,8 @@ public class Magic_SupremacyPlugin : BaseUnityPlugin
 	private ConfigEntry<Toggle> _useCustomResources = null!;
 
 	private readonly Harmony _harmony = new(ModGUID);
+	// Held so that the runtime does not collect the watcher, which would stop its events.
+	private FileSystemWatcher? _configWatcher;
 
 	public static readonly ManualLogSource Magic_SupremacyLogger =
 		BepInEx.Logging.Logger.CreateLogSource(ModName);
@@ -1686,7 +1688,7 @@ public class Magic_SupremacyPlugin : BaseUnityPlugin
 	/// </summary>
 	private void SetupWatcher()
 	{
-		FileSystemWatcher watcher = new(BepInEx.Paths.ConfigPath, ConfigFileName);
+		FileSystemWatcher watcher = _configWatcher = new(BepInEx.Paths.ConfigPath, ConfigFileName);
 		// Changed, Created and Renamed all lead to a reload, because editors often save by writing
 		// a temp file and renaming it over the original. One save can therefore fire several
 		// reloads in a row.

@@ -12,7 +12,7 @@ public static class GameContent
 	{
 		"AncientSeed", "AskHide", "BarleyFlour", "BlackCore", "BlackMetal", "Blueberries", "Bronze", "Carrot", "CelestialFeather",
 		"Chain", "CharcoalResin", "Cloudberry", "Coal", "Coins", "Crystal", "Dandelion", "DeerHide", "DragonTear", "DvergrNeedle",
-		"Ectoplasm", "Eitr", "Entrails", "Feathers", "Flametal", "FlametalNew", "Flax", "FreezeGland", "FrostCore", "Frostwood",
+		"Ectoplasm", "Eitr", "Entrails", "Feathers", "FlametalNew", "Flax", "FreezeGland", "FrostCore", "Frostwood",
 		"GemstoneBlue", "GemstoneGreen", "GiantBloodSack", "Gold", "Grausten", "GreydwarfEye", "Guck", "Honey", "Ice", "Iron",
 		"JuteBlue", "JuteRed", "LeatherScraps", "LinenThread", "LoxPelt", "MoltenCore", "MooseHide", "MorgenSinew", "Mushroom",
 		"MushroomJotunPuffs", "MushroomYellow", "Needle", "NornThread", "Obsidian", "Onion", "Ooze", "OrbThunderBlood",

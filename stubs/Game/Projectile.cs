@@ -1,4 +1,4 @@
-// Stand-in for the game's Projectile: a launched object that damages the character it hits and is
+// Stand-in for the game's Projectile: a launched object that flies along its velocity, damages the character it hits and is
 // then destroyed.
 using System;
 using System.Collections.Generic;
@@ -28,6 +28,22 @@ public class Projectile : MonoBehaviour, IProjectile
 			m_damage = hitData.m_damage;
 			m_attackForce = hitData.m_pushForce;
 		}
+	}
+
+	/// <summary>Flies one step along its velocity; the nearest collider on the way that is not the owner's is hit.</summary>
+	private void FixedUpdate()
+	{
+		Vector3 step = m_vel * Time.fixedDeltaTime;
+		if (m_didHit || step.magnitude <= 0f)
+			return;
+		RaycastHit hit = default;
+		foreach (RaycastHit h in Physics.RaycastAll(transform.position, step, step.magnitude, ~0))
+			if ((m_owner == null || h.collider.GetComponentInParent<Character>() != m_owner) && (hit.collider == null || h.distance < hit.distance))
+				hit = h;
+		if (hit.collider != null)
+			OnHit(hit.collider, hit.point, false, hit.normal);
+		else
+			transform.position += step;
 	}
 
 	/// <summary>

@@ -18,9 +18,10 @@ public class SE_Shield : StatusEffect
 		m_totalAbsorbDamage = m_absorbDamage + m_absorbDamagePerSkillLevel * skillLevel;
 	}
 
+	/// <summary>The description, then the damage it absorbs at its level; every line ends with a line break (as SE_Stats).</summary>
 	public override string GetTooltipString()
 	{
 		float total = m_absorbDamage + m_absorbDamagePerSkillLevel * m_skillLevel;
-		return m_tooltip + "\n$se_shield_damage: <color=orange>" + total.ToString("0") + "</color>";
+		return (m_tooltip.Length > 0 ? m_tooltip + "\n" : "") + "$se_shield_damage: <color=orange>" + total.ToString("0") + "</color>\n";
 	}
 }

@@ -70,7 +70,7 @@ namespace UnityEngine
 		/// <summary>Types value into the index-th text field drawn in a frame.</summary>
 		public static void Type(int fieldIndex, string value) => s_typed[fieldIndex] = value;
 
-		internal static void BeginFrame()
+		public static void BeginFrame()
 		{
 			Drawn.Clear();
 			s_seen.Clear();

@@ -18,7 +18,8 @@ namespace UnityEngine
 		private readonly int m_id = ++s_nextId;
 		internal bool m_destroyed;
 
-		public string name { get; set; } = "";
+		private string m_name = "";
+		public virtual string name { get => m_name; set => m_name = value; }
 		public HideFlags hideFlags { get; set; }
 
 		public int GetInstanceID() => m_id;
@@ -92,7 +93,6 @@ namespace UnityEngine
 		{
 			var c = (Component)Activator.CreateInstance(componentType, true);
 			c.m_gameObject = this;
-			c.name = name;
 			m_components.Add(c);
 			if (m_inScene) Engine.Awake(c);
 			return c;
@@ -134,6 +134,8 @@ namespace UnityEngine
 		internal GameObject m_gameObject;
 		public GameObject gameObject => m_gameObject;
 		public Transform transform => m_gameObject.transform;
+		/// <summary>A component's name is its object's name.</summary>
+		public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; } }
 		public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
 		public T GetComponent<T>() => m_gameObject.GetComponent<T>();
 		public Component GetComponent(Type type) => m_gameObject.GetComponent(type);

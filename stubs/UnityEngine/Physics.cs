@@ -139,7 +139,10 @@ namespace UnityEngine
 		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
 			=> Raycast(origin, direction, out hitInfo, maxDistance, ~0);
 
-		/// <summary>A capsule swept along direction: the boxes grown by the radius, cast from both end spheres.</summary>
+		/// <summary>
+		/// A capsule swept along direction: the boxes grown by the radius, cast from both end spheres.
+		/// As in Unity, a collider that the capsule already overlaps at the start is not reported.
+		/// </summary>
 		public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo,
 			float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
 		{
@@ -150,7 +153,9 @@ namespace UnityEngine
 			{
 				Bounds b = c.bounds;
 				var grown = new Bounds(b.center, b.size + Vector3.one * (2f * radius));
-				foreach (Vector3 o in new[] { point1, point2, (point1 + point2) * 0.5f })
+				Vector3[] origins = { point1, point2, (point1 + point2) * 0.5f };
+				if (origins.Any(grown.Contains)) continue;
+				foreach (Vector3 o in origins)
 				{
 					if (!RayBox(o, d, grown, out float dist, out Vector3 n) || dist > maxDistance) continue;
 					if (any && dist >= hitInfo.distance) continue;

@@ -14,7 +14,7 @@ using Xunit;
 [CollectionDefinition("Game")]
 public class GameCollection : ICollectionFixture<GameFixture> { }
 
-public sealed class GameFixture
+public sealed class GameFixture : IDisposable
 {
 	public static readonly string Root = Path.Combine(Path.GetTempPath(), "magic-supremacy-tests-" + Environment.ProcessId);
 	public static string ConfigFilePath => Path.Combine(Paths.ConfigPath, "Solrirex.Magic_Supremacy.cfg");
@@ -74,6 +74,12 @@ public sealed class GameFixture
 		ItemDrop.ItemData item = player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefabName), 1);
 		player.EquipItem(item);
 		return item;
+	}
+
+	public void Dispose()
+	{
+		try { Directory.Delete(Root, true); }
+		catch (IOException) { }
 	}
 
 	public ConfigEntryBase Entry(string section, string key) => Plugin.Config[new ConfigDefinition(section, key)];
