@@ -149,7 +149,7 @@ namespace UnityEngine
 					var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
 					GameObject copy = CloneTree(go, map);
 					copy.name = go.name + "(Clone)";
-					foreach (var c in map.Values.OfType<Component>()) RemapFields(c, map);
+					foreach (var c in map.Values.OfType<Component>().ToList()) RemapFields(c, map);
 					if (parent != null) copy.transform.SetParent(parent);
 					if (position.HasValue) copy.transform.position = position.Value;
 					if (rotation.HasValue) copy.transform.rotation = rotation.Value;
@@ -194,17 +194,49 @@ namespace UnityEngine
 			return copy;
 		}
 
-		private static void RemapFields(Component c, Dictionary<object, object> map)
+		private static void RemapFields(object c, Dictionary<object, object> map)
 		{
-			for (Type t = c.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+			for (Type t = c.GetType(); t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
 			{
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
 					if (f.Name == nameof(Component.m_gameObject) || f.FieldType.IsPrimitive) continue;
 					object v = f.GetValue(c);
-					if (v != null && map.TryGetValue(v, out object mapped)) f.SetValue(c, mapped);
+					if (v != null) f.SetValue(c, CopyData(v, map));
 				}
 			}
+		}
+
+		/// <summary>
+		/// A copy takes its own data with it, as Unity's does: lists, arrays and the game's plain data
+		/// objects are copied (each once); references into the copied tree point into the copy; other
+		/// objects and assets stay shared.
+		/// </summary>
+		private static object CopyData(object v, Dictionary<object, object> map)
+		{
+			if (map.TryGetValue(v, out object mapped)) return mapped;
+			Type t = v.GetType();
+			if (v is Object || v is string || v is Delegate || t.IsValueType) return v;
+			if (v is Array array)
+			{
+				var copy = (Array)array.Clone();
+				map[v] = copy;
+				for (int i = 0; i < copy.Length; i++)
+					if (copy.GetValue(i) is { } item) copy.SetValue(CopyData(item, map), i);
+				return copy;
+			}
+			if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+			{
+				var list = (IList)Activator.CreateInstance(t);
+				map[v] = list;
+				foreach (object item in (IList)v) list.Add(item == null ? null : CopyData(item, map));
+				return list;
+			}
+			if (t.Assembly != typeof(Engine).Assembly) return v;
+			object data = MemberwiseCloneOf(v);
+			map[v] = data;
+			RemapFields(data, map);
+			return data;
 		}
 
 		// ---- Invoke timers ----

@@ -2,7 +2,6 @@
 // shader swap, translations, resource fallback, texture quality and generated configs that
 // Magic_SupremacyPlugin.Awake registers, as the game's databases see them once they wake.
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -173,16 +172,9 @@ public class ContentTests
 		File.WriteAllText(cfg, "[General]\nEnable Generated Configs = On\n[Client]\nTexture Quality = Half\n" +
 			"[StaffStormcallerShocker_DO]\nCrafting Costs = GemstoneBlue:1,Unknown_DO:2\n" +
 			"[MagicWeaver_DO]\nCrafting Costs = Bronze:4,Bogus_DO:1\n");
-		var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(System.AppContext.BaseDirectory, "Example.dll")}\" \"{root}\"")
-		{
-			RedirectStandardOutput = true,
-			RedirectStandardError = true,
-		};
-		using Process run = Process.Start(start);
-		string output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
-		run.WaitForExit();
+		int exitCode = GameFixture.RunExample(root, out string output);
 
-		Assert.Equal(0, run.ExitCode);
+		Assert.Equal(0, exitCode);
 		Assert.Contains("StaffStormcallerShocker_DO: required item 'Unknown_DO' is not in ObjectDB", output);
 		Assert.Contains("MagicWeaver_DO: required item 'Bogus_DO' is not in ObjectDB", output);
 		Assert.Contains("Texture quality Half: 1 textures set to mip level 1.", output);

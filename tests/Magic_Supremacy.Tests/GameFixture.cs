@@ -2,6 +2,7 @@
 // patches cannot be applied twice in one process), and the game's databases awake. Every test
 // class joins the "Game" collection, so they share this one game and run one after another.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -74,6 +75,20 @@ public sealed class GameFixture : IDisposable
 		ItemDrop.ItemData item = player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefabName), 1);
 		player.EquipItem(item);
 		return item;
+	}
+
+	/// <summary>Runs the start (the example program) as its own process, with root as the loader's folder.</summary>
+	public static int RunExample(string root, out string output)
+	{
+		var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" \"{root}\"")
+		{
+			RedirectStandardOutput = true,
+			RedirectStandardError = true,
+		};
+		using Process run = Process.Start(start);
+		output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
+		run.WaitForExit();
+		return run.ExitCode;
 	}
 
 	public void Dispose()

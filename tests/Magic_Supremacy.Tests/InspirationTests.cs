@@ -3,7 +3,6 @@
 // reach InspirationSystem, InspirationSystemConfigs and InspirationSystemUI.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -49,12 +48,25 @@ public class InspirationTests : IDisposable
 	private static List<Transform> PointSounds()
 		=> Object.FindObjectsOfType<Transform>().Where(t => t.name == "sfx_inspiration_gain_DO(Clone)").ToList();
 
-	/// <summary>A local player with the Frostcaller tome's effect (activates, +30 %, +3 max): 1.3 progress a second, 10 a point, at most 4.</summary>
+	/// <summary>
+	/// Equips the Frostcaller tome, whose effect (activates, +30 %, +3 max) the placeholder bundle leaves
+	/// blank on the item, so it is set here for the test.
+	/// </summary>
+	private ItemDrop.ItemData EquipTome(Player player)
+	{
+		ItemDrop.ItemData.SharedData tome = ObjectDB.instance.GetItemPrefab("ArmorFrostcallerTome_DO").GetComponent<ItemDrop>().m_itemData.m_shared;
+		StatusEffect blank = tome.m_equipStatusEffect;
+		tome.m_equipStatusEffect = ObjectDB.instance.GetStatusEffect(FrostTome);
+		_undo.Add(() => tome.m_equipStatusEffect = blank);
+		return GameFixture.Equip(player, "ArmorFrostcallerTome_DO");
+	}
+
+	/// <summary>A local player with the tome: 1.3 progress a second, 10 a point, at most 4 points.</summary>
 	private Player GainingPlayer()
 	{
 		Set(General, "Inspiration progress per Point", 10f);
 		Player player = Spawn();
-		player.GetSEMan().AddStatusEffect(FrostTome);
+		EquipTome(player);
 		return player;
 	}
 
@@ -86,7 +98,7 @@ public class InspirationTests : IDisposable
 		Engine.RunFrames(20, 1f);
 		Assert.False(Controller(p).IsActive());
 
-		p.GetSEMan().AddStatusEffect(FrostTome);
+		ItemDrop.ItemData tome = EquipTome(p);
 		Engine.RunFrames(7, 1f); // 7 s at 1.5/s: one point (the base rate, or one bonus alone, gives none)
 		Assert.Equal((1, 5), Points(p));
 		Engine.RunFrames(60, 1f);
@@ -95,7 +107,7 @@ public class InspirationTests : IDisposable
 		Engine.RunFrames(60, 1f);
 		Assert.Equal((8, 8), Points(p));
 
-		p.GetSEMan().RemoveStatusEffect(FrostTome);
+		p.UnequipItem(tome);
 		Engine.RunFrame(1f);
 		Assert.False(Controller(p).IsActive());
 		Assert.Equal(0, Controller(p).GetCurrentPoints());
@@ -208,17 +220,8 @@ public class InspirationTests : IDisposable
 		File.WriteAllText(Path.Combine(folder, "Definitions", "Cool_Mod.Inspiration.cfg"), pack);
 		File.WriteAllText(Path.Combine(folder, "Definitions", "YourModName.Inspiration.cfg"), pack);
 
-		var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" \"{root}\"")
-		{
-			RedirectStandardOutput = true,
-			RedirectStandardError = true,
-		};
-		using (Process run = Process.Start(start))
-		{
-			string output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
-			run.WaitForExit();
-			Assert.True(run.ExitCode == 0 && Directory.Exists(Path.Combine(folder, "Configs")), output + string.Join("\n", Directory.GetFileSystemEntries(root, "*", SearchOption.AllDirectories)));
-		}
+		int exitCode = GameFixture.RunExample(root, out string output);
+		Assert.True(exitCode == 0 && Directory.Exists(Path.Combine(folder, "Configs")), output);
 
 		string copy = File.ReadAllText(Path.Combine(folder, "Configs", "Cool_Mod.Inspiration.cfg"));
 		Assert.Contains("[Inspiration - Cool_Mod.Inspiration - Sources]", copy);

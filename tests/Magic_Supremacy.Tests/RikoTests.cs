@@ -91,7 +91,6 @@ public class RikoTests
 
 		public void Dispose()
 		{
-			System.IO.File.AppendAllLines("/tmp/p7-lines.txt", Debug.Lines); Debug.Lines.Clear(); //TEMP
 			Clear();
 			foreach (GameObject go in _made) Object.DestroyImmediate(go);
 			for (int i = _saved.Count - 1; i >= 0; i--) _saved[i].entry.BoxedValue = _saved[i].value;
@@ -216,6 +215,11 @@ public class RikoTests
 		Assert.Equal((3, 2), (inventory.m_width, inventory.m_height));
 		Assert.All(inventory.GetAllItems(), item => Assert.Equal("DimEitrRemnant_DO", item.m_dropPrefab.name));
 		Assert.Equal(3 * 2, inventory.GetAllItems().Sum(item => item.m_stack));
+
+		// A Riko loaded later takes the size configured by then.
+		world.Set(ForestSection, "Container Width", 5);
+		inventory = World.Load(World.Home).GetComponent<Container>().GetInventory();
+		Assert.Equal((5, 2), (inventory.m_width, inventory.m_height));
 	}
 
 	[Fact]

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -31,16 +30,9 @@ public class StartTests
 	public void TheExampleRunsToItsEndAndLogsAwake()
 	{
 		string dir = Path.Combine(GameFixture.Root, "example");
-		var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(System.AppContext.BaseDirectory, "Example.dll")}\" \"{dir}\"")
-		{
-			RedirectStandardOutput = true,
-			RedirectStandardError = true,
-		};
-		using Process run = Process.Start(start);
-		string output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
-		run.WaitForExit();
+		int exitCode = GameFixture.RunExample(dir, out string output);
 
-		Assert.Equal(0, run.ExitCode);
+		Assert.Equal(0, exitCode);
 		Assert.DoesNotContain("Exception", output);
 		Assert.Contains("[Tome] AzuExtendedPlayerInventory not detected. Falling back to Utility slot.", output);
 		Assert.Contains("Config saved to", output);
