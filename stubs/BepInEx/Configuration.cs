@@ -153,7 +153,6 @@ namespace BepInEx.Configuration
 		}
 
 		public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
-		public void SetSerializedValue(string value) => BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType);
 
 		protected object ClampValue(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
 

@@ -77,7 +77,6 @@ namespace BepInEx
 			set => s_root = value;
 		}
 		public static string ConfigPath => Path.Combine(s_root, "config");
-		public static string PluginPath => Path.Combine(s_root, "plugins");
 	}
 
 	/// <summary>Runs the callbacks that other threads hand it on the main loop, once a frame.</summary>

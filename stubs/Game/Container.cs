@@ -54,8 +54,6 @@ public class Container : MonoBehaviour
 
 	public Inventory GetInventory() => m_inventory;
 
-	public bool IsInUse() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse) == 1;
-
 	public void SetInUse(bool inUse)
 	{
 		if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);

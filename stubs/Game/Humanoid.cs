@@ -125,10 +125,6 @@ public class Humanoid : Character
 		UpdateEquipmentStatusEffects();
 	}
 
-	public bool IsItemEquiped(ItemDrop.ItemData item)
-		=> item != null && (item == m_rightItem || item == m_leftItem || item == m_chestItem || item == m_legItem
-			|| item == m_helmetItem || item == m_shoulderItem || item == m_utilityItem || item == m_trinketItem || item == m_ammoItem);
-
 	/// <summary>
 	/// Gives the equip effect of each equipped item and the set effect of each set with at least
 	/// m_setSize items equipped, and takes away the ones no longer given.

@@ -18,8 +18,6 @@ public class InventoryGui : MonoBehaviour
 		if (s_instance == this) s_instance = null;
 	}
 
-	public static bool IsVisible() => s_instance != null && s_instance.m_visible;
-
 	/// <summary>Opens the window on a container (null for the player's own inventory).</summary>
 	public void Show(Container container)
 	{

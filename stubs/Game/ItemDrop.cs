@@ -49,7 +49,6 @@ public class ItemDrop : MonoBehaviour
 			public string m_name = "";
 			public string m_description = "";
 			public ItemType m_itemType = ItemType.Misc;
-			public int m_maxStackSize = 1;
 			public int m_maxQuality = 1;
 			public float m_weight = 1f;
 			public int m_value;

@@ -105,12 +105,10 @@ public class Player : Humanoid
 	// ---- Stamina, eitr, adrenaline ----
 
 	public float GetStamina() => m_stamina;
-	public float GetMaxStamina() => m_maxStamina;
 	public override bool HaveStamina(float amount = 0f) => m_stamina >= amount;
 	public override void UseStamina(float stamina) => m_stamina = Mathf.Max(0f, m_stamina - stamina);
 
 	public float GetEitr() => m_eitr;
-	public float GetMaxEitr() => m_maxEitr;
 	public override bool HaveEitr(float amount = 0f) => m_eitr >= amount;
 	public override void UseEitr(float eitr) => m_eitr = Mathf.Max(0f, m_eitr - eitr);
 

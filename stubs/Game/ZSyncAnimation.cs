@@ -12,6 +12,4 @@ public class ZSyncAnimation : MonoBehaviour
 	{
 		m_speed = speed;
 	}
-
-	public float GetSpeed() => m_speed;
 }

@@ -28,18 +28,8 @@ namespace ServerSync
 			ConfigSyncs.Add(this);
 		}
 
-		/// <summary>True: no server is connected, so this machine's values are the ones in force.</summary>
-		public bool IsSourceOfTruth { get; } = true;
-
-		/// <summary>The locking entry's value read as a number: anything but 0 means locked.</summary>
-		public bool IsLocked => m_lockingEntry != null
-			&& Convert.ToInt32(m_lockingEntry.BaseConfig.BoxedValue, CultureInfo.InvariantCulture) != 0;
-
 		/// <summary>The locking entry, or null while none is registered.</summary>
 		public OwnConfigEntryBase LockingConfigEntry => m_lockingEntry;
-
-		/// <summary>Every registered entry, in the order added (the locking entry too).</summary>
-		public IReadOnlyList<OwnConfigEntryBase> ConfigEntries => m_entries;
 
 		/// <summary>The registered entries whose SynchronizedConfig is true.</summary>
 		public IEnumerable<OwnConfigEntryBase> SyncedConfigEntries

@@ -129,7 +129,6 @@ namespace UnityEngine
 		public Object LoadAsset(string name) => m_assets.FirstOrDefault(a => a.name == name);
 		public T[] LoadAllAssets<T>() where T : Object => m_assets.OfType<T>().ToArray();
 		public Object[] LoadAllAssets() => m_assets.ToArray();
-		public string[] GetAllAssetNames() => m_assets.Select(a => a.name.ToLowerInvariant()).ToArray();
 		public bool Contains(string name) => m_assets.Any(a => a.name == name);
 		public void Unload(bool unloadAllLoadedObjects) => s_loaded.Remove(this);
 	}

@@ -269,11 +269,6 @@ namespace UnityEngine
 			return co;
 		}
 
-		internal static void StopCoroutines(MonoBehaviour owner)
-		{
-			foreach (var co in s_coroutines.Where(c => c.m_owner == owner)) co.m_done = true;
-		}
-
 		private static void RunCoroutines()
 		{
 			foreach (var co in s_coroutines.ToList())
@@ -312,8 +307,5 @@ namespace UnityEngine
 		public static float deltaTime { get; internal set; } = 0.02f;
 		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static int frameCount { get; internal set; }
-		public static float unscaledTime => time;
-		public static float realtimeSinceStartup => time;
-		public static float timeScale { get; set; } = 1f;
 	}
 }

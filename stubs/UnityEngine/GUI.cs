@@ -34,7 +34,6 @@ namespace UnityEngine
 	{
 		public GUIStyle label = new();
 		public GUIStyle button = new();
-		public GUIStyle textField = new();
 		public GUIStyle box = new();
 	}
 
@@ -106,7 +105,6 @@ namespace UnityEngine
 	{
 		private static readonly Rect s_flow = new(0, 0, 0, 0);
 		public static GUILayoutOption Width(float width) => new(width);
-		public static GUILayoutOption ExpandWidth(bool expand) => new(0f);
 		public static void Label(string text, params GUILayoutOption[] options) => GUI.Label(s_flow, text);
 		public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Label(s_flow, text, style);
 		public static bool Button(string text, params GUILayoutOption[] options) => GUI.Pressed("Button", text, s_flow);

@@ -1,5 +1,5 @@
-// Stand-in for Unity's Debug, Input (a device whose keys the host sets), Screen, Application and
-// the scene manager.
+// Stand-in for Unity's Debug, Input (a device whose keys the host sets), Screen, the scene
+// namespace and TextMeshPro's text.
 using System;
 using System.Collections.Generic;
 
@@ -37,18 +37,15 @@ namespace UnityEngine
 	{
 		private static readonly HashSet<KeyCode> s_held = new();
 		private static readonly HashSet<KeyCode> s_down = new();
-		private static readonly HashSet<KeyCode> s_up = new();
 
 		public static void SetKey(KeyCode key, bool pressed)
 		{
 			if (pressed && s_held.Add(key)) s_down.Add(key);
-			if (!pressed && s_held.Remove(key)) s_up.Add(key);
+			if (!pressed) s_held.Remove(key);
 		}
 		public static bool GetKey(KeyCode key) => s_held.Contains(key);
 		public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-		public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-		public static Vector3 mousePosition { get; set; }
-		internal static void EndFrame() { s_down.Clear(); s_up.Clear(); }
+		internal static void EndFrame() => s_down.Clear();
 		internal static void Clear() { s_held.Clear(); EndFrame(); }
 	}
 
@@ -57,36 +54,13 @@ namespace UnityEngine
 		public static int width { get; set; } = 1920;
 		public static int height { get; set; } = 1080;
 	}
-
-	public static class Application
-	{
-		public static bool isBatchMode { get; set; } = true;
-		public static string version => "stand-in";
-		public static bool isPlaying => true;
-	}
 }
 
 namespace UnityEngine.SceneManagement
 {
+	/// <summary>The mod imports this namespace and calls nothing of it.</summary>
 	public struct Scene
 	{
-		public string name { get; internal set; }
-		public bool IsValid() => !string.IsNullOrEmpty(name);
-	}
-
-	public enum LoadSceneMode { Single, Additive }
-
-	/// <summary>The host names the active scene; loading raises sceneLoaded.</summary>
-	public static class SceneManager
-	{
-		private static Scene s_active = new() { name = "start" };
-		public static event Action<Scene, LoadSceneMode> sceneLoaded;
-		public static Scene GetActiveScene() => s_active;
-		public static void LoadScene(string sceneName)
-		{
-			s_active = new Scene { name = sceneName };
-			sceneLoaded?.Invoke(s_active, LoadSceneMode.Single);
-		}
 	}
 }
 

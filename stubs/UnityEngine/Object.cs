@@ -9,9 +9,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-	[Flags]
-	public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
-
 	public class Object
 	{
 		private static int s_nextId;
@@ -20,7 +17,6 @@ namespace UnityEngine
 
 		private string m_name = "";
 		public virtual string name { get => m_name; set => m_name = value; }
-		public HideFlags hideFlags { get; set; }
 
 		public int GetInstanceID() => m_id;
 		public override string ToString() => name;
@@ -174,8 +170,6 @@ namespace UnityEngine
 	public class MonoBehaviour : Behaviour
 	{
 		public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-		public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_done = true; }
-		public void StopAllCoroutines() => Engine.StopCoroutines(this);
 
 		public void Invoke(string methodName, float time) => Engine.AddTimer(this, methodName, time, -1f);
 		public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddTimer(this, methodName, time, repeatRate);

@@ -8,7 +8,6 @@ using System.Linq;
 namespace UnityEngine
 {
 	public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-	public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
 
 	public struct LayerMask
 	{
@@ -21,7 +20,6 @@ namespace UnityEngine
 		};
 		public int value;
 		public static int NameToLayer(string layerName) => Array.IndexOf(s_layers, layerName);
-		public static string LayerToName(int layer) => layer >= 0 && layer < s_layers.Length ? s_layers[layer] : "";
 		public static int GetMask(params string[] layerNames)
 			=> layerNames.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | (1 << i));
 		public static implicit operator int(LayerMask m) => m.value;
@@ -34,7 +32,6 @@ namespace UnityEngine
 		public float distance;
 		public Collider collider;
 		public Transform transform => collider != null ? collider.transform : null;
-		public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
 	}
 
 	public class Collider : Component
@@ -71,16 +68,8 @@ namespace UnityEngine
 	{
 		public Vector3 linearVelocity { get; set; }
 		public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-		public Vector3 angularVelocity { get; set; }
-		public float mass { get; set; } = 1f;
-		public bool useGravity { get; set; } = true;
-		public bool isKinematic { get; set; }
 		public Vector3 position { get => transform.position; set => transform.position = value; }
 		public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-		public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-			=> linearVelocity += mode is ForceMode.VelocityChange or ForceMode.Impulse ? force / (mode == ForceMode.Impulse ? mass : 1f) : force * Time.fixedDeltaTime;
-		public void MovePosition(Vector3 p) => transform.position = p;
-		public void WakeUp() { }
 	}
 
 	public static class Physics

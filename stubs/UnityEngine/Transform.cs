@@ -39,8 +39,6 @@ namespace UnityEngine
 
 		public Transform parent { get => m_parent; set => SetParent(value); }
 		public Transform root => m_parent == null ? this : m_parent.root;
-		public int childCount => m_children.Count;
-		public Transform GetChild(int index) => m_children[index];
 
 		public void SetParent(Transform p) => SetParent(p, true);
 		public void SetParent(Transform p, bool worldPositionStays)
@@ -62,10 +60,6 @@ namespace UnityEngine
 			return t;
 		}
 
-		public Vector3 TransformDirection(Vector3 direction) => m_rotation * direction;
-		public Vector3 TransformPoint(Vector3 p) => m_position + m_rotation * p;
-		public Vector3 InverseTransformPoint(Vector3 p) => Quaternion.Inverse(m_rotation) * (p - m_position);
-		public void LookAt(Vector3 worldPosition) => m_rotation = Quaternion.LookRotation(worldPosition - m_position);
 
 		public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
 	}
