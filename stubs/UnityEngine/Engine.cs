@@ -293,7 +293,6 @@ namespace UnityEngine
 				{
 					case IEnumerator nested: co.m_stack.Push(nested); continue;
 					case WaitForSeconds w: co.m_waitUntil = Time.time + w.m_seconds; return;
-					case Coroutine other: if (!other.m_done) return; continue;
 					default: return;
 				}
 			}
