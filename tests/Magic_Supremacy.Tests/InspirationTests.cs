@@ -133,7 +133,7 @@ public class InspirationTests : IDisposable
 		Engine.RunFrames(10, 1f);
 		StatusEffect icon = p.GetSEMan().GetStatusEffect(Icon);
 		Assert.Equal("1/4", icon.GetIconText());
-		Assert.EndsWith("\n1/4", icon.GetTooltipString());
+		Assert.Equal("Se inspiration tooltip\n1/4", icon.GetTooltipString());
 
 		p.GetSEMan().RemoveStatusEffect(FrostTome);
 		Engine.RunFrame(1f);
