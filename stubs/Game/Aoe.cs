@@ -1,5 +1,5 @@
 // Stand-in for the game's Aoe: an area effect that damages the characters it hits and may launch
-// them away from its centre.
+// them towards its centre.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -9,7 +9,7 @@ public class Aoe : MonoBehaviour, IProjectile
 	public HitData.DamageTypes m_damage;
 	public float m_attackForce;
 	public bool m_hitOwner;
-	/// <summary>When set, a hit character's body is given m_launchForce along the launch direction.</summary>
+	/// <summary>When set, a hit character's body is given m_launchForce against the launch direction.</summary>
 	public bool m_launchCharacters;
 	public float m_launchForce = 10f;
 
@@ -31,7 +31,7 @@ public class Aoe : MonoBehaviour, IProjectile
 
 	/// <summary>
 	/// Hits the character that owns the collider (the owner only with m_hitOwner): damage and push
-	/// along the direction from the area's centre to the character, and a launch along it.
+	/// along the direction from the area's centre to the character, and a launch against it.
 	/// True when a character was hit.
 	/// </summary>
 	public bool OnHit(Collider collider, Vector3 hitPoint)
@@ -42,7 +42,7 @@ public class Aoe : MonoBehaviour, IProjectile
 		Vector3 dir = DirTo(transform.position, character.transform.position);
 		character.Damage(new HitData { m_damage = m_damage, m_point = hitPoint, m_dir = dir, m_pushForce = m_attackForce });
 		if (m_launchCharacters && character.m_body != null)
-			character.m_body.linearVelocity += dir * m_launchForce;
+			character.m_body.linearVelocity -= dir * m_launchForce;
 		return true;
 	}
 

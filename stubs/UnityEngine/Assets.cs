@@ -1,7 +1,8 @@
 // Stand-in for Unity's assets: Sprite, Texture2D, Shader, Material, Renderer and AssetBundle.
 // An asset bundle is a text file with one asset a line: its name, then its kind. The kind is
 // "Sprite", "Texture2D", a ScriptableObject class (e.g. "SE_Stats"), or "GameObject" followed by
-// its components; a component may set blank fields with "Type.m_field.m_sub=Value".
+// its components; a component may set blank fields with "Type.m_field.m_sub=Value". A value
+// "@Name" sets a field of a Unity-object type to the bundle's asset of that name.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -65,13 +66,16 @@ namespace UnityEngine
 		{
 			if (!File.Exists(path)) return null;
 			var bundle = new AssetBundle { name = Path.GetFileName(path) };
+			var links = new List<Action>();
 			foreach (string raw in File.ReadAllLines(path))
 			{
 				string line = raw.Trim();
 				if (line.Length == 0 || line.StartsWith("#")) continue;
 				string[] parts = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-				bundle.m_assets.Add(MakeAsset(parts[0], parts[1], parts.Skip(2).ToArray()));
+				bundle.m_assets.Add(MakeAsset(parts[0], parts[1], parts.Skip(2).ToArray(), bundle, links));
 			}
+			// Links are set once every asset is read, so an asset may name one further down.
+			foreach (Action link in links) link();
 			s_loaded.Add(bundle);
 			return bundle;
 		}
@@ -83,7 +87,7 @@ namespace UnityEngine
 				.FirstOrDefault(t => t != null)
 				?? throw new InvalidDataException($"Unknown asset kind '{name}'");
 
-		private static Object MakeAsset(string name, string kind, string[] components)
+		private static Object MakeAsset(string name, string kind, string[] components, AssetBundle bundle, List<Action> links)
 		{
 			switch (kind)
 			{
@@ -101,7 +105,7 @@ namespace UnityEngine
 						Component c = go.GetComponent(type) ?? go.AddComponent(type);
 						if (type == typeof(MeshRenderer) && ((Renderer)c).sharedMaterials.Length == 0)
 							((Renderer)c).sharedMaterials = new[] { new Material(new Shader { name = "Standard" }) { name = name + "_mat" } };
-						if (kv.Length == 2) SetPath(c, path.Skip(1).ToArray(), kv[1]);
+						if (kv.Length == 2) SetPath(c, path.Skip(1).ToArray(), kv[1], bundle, links);
 					}
 					return go;
 				default:
@@ -111,12 +115,17 @@ namespace UnityEngine
 			}
 		}
 
-		private static void SetPath(object target, string[] path, string value)
+		private static void SetPath(object target, string[] path, string value, AssetBundle bundle, List<Action> links)
 		{
 			for (int i = 0; i < path.Length; i++)
 			{
 				FieldInfo f = target.GetType().GetField(path[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-				if (i == path.Length - 1)
+				if (i == path.Length - 1 && value.StartsWith("@"))
+				{
+					object owner = target;
+					links.Add(() => f.SetValue(owner, bundle.LoadAsset(value.Substring(1))));
+				}
+				else if (i == path.Length - 1)
 				{
 					object v = f.FieldType.IsEnum ? Enum.Parse(f.FieldType, value) : Convert.ChangeType(value, f.FieldType, System.Globalization.CultureInfo.InvariantCulture);
 					f.SetValue(target, v);

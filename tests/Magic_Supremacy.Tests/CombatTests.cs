@@ -10,13 +10,14 @@ public class CombatTests
 
 	private static int Hash(string name) => name.GetStableHashCode();
 
-	/// <summary>A local player wearing a set's effect who jumped from the ground and let go of jump in the air.</summary>
-	private static Player JumpedPlayer(string setEffect, Vector3 position)
+	/// <summary>A local player wearing a set's chest, legs and helmet who jumped from the ground and let go of jump in the air.</summary>
+	private static Player JumpedPlayer(string set, Vector3 position)
 	{
 		Player player = GameFixture.SpawnPlayer(position);
 		player.m_baseEitr = 100f;
 		player.m_eitr = 100f;
-		player.GetSEMan().AddStatusEffect(Hash(setEffect));
+		foreach (string part in new[] { "Chest", "Legs", "Helmet" })
+			GameFixture.Equip(player, $"Armor{set}{part}_DO");
 		Engine.RunFrames(1);
 		player.SetControls(Forward, false, false, false, false, true);
 		Engine.RunFrames(4);
@@ -56,8 +57,8 @@ public class CombatTests
 	public void WindcallerSecondJumpInTheAirLiftsAndSpendsStaminaUnlessTooLittle()
 	{
 		Player before = Player.m_localPlayer;
-		Player player = JumpedPlayer("SE_WindcallerArmor_DO", new Vector3(300f, 20f, 300f));
-		Player tired = JumpedPlayer("SE_WindcallerArmor_DO", new Vector3(310f, 20f, 300f));
+		Player player = JumpedPlayer("Windcaller", new Vector3(300f, 20f, 300f));
+		Player tired = JumpedPlayer("Windcaller", new Vector3(310f, 20f, 300f));
 		try
 		{
 			PressJump(player);
@@ -88,7 +89,7 @@ public class CombatTests
 		Player before = Player.m_localPlayer;
 		Vector3 start = new(600f, 20f, 600f);
 		GameObject wall = wallAhead > 0f ? Wall(start + Forward * wallAhead) : null;
-		Player player = JumpedPlayer("SE_StormcallerArmor_DO", start);
+		Player player = JumpedPlayer("Stormcaller", start);
 		try
 		{
 			player.m_eitr = eitr;
@@ -114,7 +115,11 @@ public class CombatTests
 		int shield = Hash("SE_StonecallerShield_DO");
 		try
 		{
-			seman.AddStatusEffect(Hash("SE_StonecallerArmor_DO"));
+			GameFixture.Equip(player, "ArmorStonecallerLegs_DO");
+			GameFixture.Equip(player, "ArmorStonecallerHelmet_DO");
+			Engine.RunFrames(6);
+			Assert.False(seman.HaveStatusEffect(shield));   // two pieces of three
+			ItemDrop.ItemData chest = GameFixture.Equip(player, "ArmorStonecallerChest_DO");
 			Engine.RunFrames(6);
 			Assert.True(seman.HaveStatusEffect(shield));
 
@@ -124,7 +129,7 @@ public class CombatTests
 			Engine.RunFrames(4, 0.5f);
 			Assert.True(seman.HaveStatusEffect(shield));
 
-			seman.RemoveStatusEffect(Hash("SE_StonecallerArmor_DO"));
+			player.UnequipItem(chest);
 			Engine.RunFrames(6);
 			Assert.False(seman.HaveStatusEffect(shield));
 		}
@@ -149,7 +154,7 @@ public class CombatTests
 	}
 
 	[Fact]
-	public void TotemcallerShieldBreakLaunchesTheOtherWayAndOtherAoesAsBefore()
+	public void TotemcallerShieldBreakLaunchesAwayFromItsCentreAndThePullTowardsIt()
 	{
 		Vector3 centre = new(1200f, 0f, 1200f);
 		Character creature = Creature(centre + new Vector3(3f, 0f, 4f));
@@ -157,13 +162,12 @@ public class CombatTests
 		Aoe pull = Spawn("aoe_totemcaller_staff_pull_DO", centre).GetComponent<Aoe>();
 		try
 		{
-			shieldBreak.m_launchCharacters = pull.m_launchCharacters = true;
 			Assert.True(shieldBreak.OnHit(creature.GetCollider(), creature.transform.position));
-			Assert.Equal(new Vector3(-6f, 0f, -8f), creature.m_body.linearVelocity);
+			Assert.Equal(new Vector3(6f, 0f, 8f), creature.m_body.linearVelocity);
 
 			creature.m_body.linearVelocity = Vector3.zero;
 			Assert.True(pull.OnHit(creature.GetCollider(), creature.transform.position));
-			Assert.Equal(new Vector3(6f, 0f, 8f), creature.m_body.linearVelocity);
+			Assert.Equal(new Vector3(-6f, 0f, -8f), creature.m_body.linearVelocity);
 		}
 		finally
 		{

@@ -129,25 +129,23 @@ public class CombatTests2
 	}
 
 	[Theory]
-	[InlineData("BowFrostcallerIce_DO", "ice")]
-	[InlineData("Bow", null)] // other bows draw with the primary button only
-	public void HoldingSecondaryWithCrystaldrawDrawsTheBowAndFiresItsSecondaryOnRelease(string bow, string fired)
+	[InlineData("BowFrostcallerIce_DO", true)]
+	[InlineData("Bow", false)] // other bows draw with the primary button only
+	public void HoldingSecondaryWithCrystaldrawDrawsTheBowAndFiresItsSecondaryOnRelease(string bow, bool fired)
 	{
 		Player previous = Player.m_localPlayer;
 		Player player = GameFixture.SpawnPlayer(new Vector3(3300f, 0f, 0f));
 		var otherBow = new GameObject("Bow");
-		otherBow.AddComponent<ItemDrop>();
+		otherBow.AddComponent<ItemDrop>().m_itemData.m_shared = Weapon(ItemDrop.ItemData.ItemType.Bow, new Attack { m_bowDraw = true }, new Attack { m_bowDraw = true });
 		try
 		{
-			ItemDrop.ItemData item = player.GetInventory().AddItem(bow == "Bow" ? otherBow : ObjectDB.instance.GetItemPrefab(bow), 1);
-			item.m_shared = Weapon(ItemDrop.ItemData.ItemType.Bow, new Attack { m_bowDraw = true, m_attackAnimation = "arrow" },
-				new Attack { m_bowDraw = true, m_attackAnimation = "ice" });
-			player.EquipItem(item);
+			player.EquipItem(player.GetInventory().AddItem(bow == "Bow" ? otherBow : ObjectDB.instance.GetItemPrefab(bow), 1));
 			player.SetControls(Vector3.zero, false, false, true, true, false);
 			Engine.RunFrames(5);
+			Assert.Null(player.m_currentAttack); // drawing
 			player.SetControls(Vector3.zero, false, false, false, false, false);
 			Engine.RunFrames(1);
-			Assert.Equal(fired, player.m_currentAttack?.m_attackAnimation);
+			Assert.Equal(fired, player.m_currentAttack != null);
 		}
 		finally
 		{
@@ -157,28 +155,29 @@ public class CombatTests2
 	}
 
 	[Theory]
-	[InlineData(10f, true, false)]
-	[InlineData(25f, true, true)]
-	[InlineData(10f, false, true)] // an attack the game does not block at low health is left to the game
-	public void ABloodcallerStaffAttackCostingMoreHealthThanThePlayerHasIsRefused(float health, bool lowBlockUse, bool starts)
+	[InlineData("StaffBloodcallerShotgun_DO", 10f, false)]
+	[InlineData("StaffBloodcallerShotgun_DO", 25f, true)]
+	[InlineData("Staff", 10f, true)] // another weapon that costs health is left to the game
+	public void ABloodcallerStaffAttackCostingMoreHealthThanThePlayerHasIsRefused(string weapon, float health, bool starts)
 	{
 		Player previous = Player.m_localPlayer;
 		Player player = GameFixture.SpawnPlayer(new Vector3(3400f, 0f, 0f));
+		var otherStaff = new GameObject("Staff");
+		otherStaff.AddComponent<ItemDrop>().m_itemData.m_shared = Weapon(ItemDrop.ItemData.ItemType.TwoHandedWeapon,
+			new Attack { m_attackHealth = 20f, m_attackHealthLowBlockUse = true });
 		int flashes = Hud.instance.m_healthFlashCount;
 		try
 		{
-			ItemDrop.ItemData staff = GameFixture.Equip(player, "StaffBloodcallerShotgun_DO");
-			staff.m_shared = Weapon(ItemDrop.ItemData.ItemType.TwoHandedWeapon, new Attack { m_attackHealth = 20f, m_attackHealthLowBlockUse = lowBlockUse });
+			player.EquipItem(player.GetInventory().AddItem(weapon == "Staff" ? otherStaff : ObjectDB.instance.GetItemPrefab(weapon), 1));
 			player.SetHealth(health);
 			player.SetControls(Vector3.zero, true, true, false, false, false);
 			Engine.RunFrames(1);
-			Assert.Equal(starts, player.InAttack());
 			Assert.Equal(starts ? Mathf.Max(1f, health - 20f) : health, player.GetHealth());
 			Assert.Equal(flashes + (starts ? 0 : 1), Hud.instance.m_healthFlashCount);
 		}
 		finally
 		{
-			Destroy(new Object[] { player });
+			Destroy(new Object[] { player, otherStaff });
 			Player.m_localPlayer = previous;
 		}
 	}

@@ -48,18 +48,8 @@ public class InspirationTests : IDisposable
 	private static List<Transform> PointSounds()
 		=> Object.FindObjectsOfType<Transform>().Where(t => t.name == "sfx_inspiration_gain_DO(Clone)").ToList();
 
-	/// <summary>
-	/// Equips the Frostcaller tome, whose effect (activates, +30 %, +3 max) the placeholder bundle leaves
-	/// blank on the item, so it is set here for the test.
-	/// </summary>
-	private ItemDrop.ItemData EquipTome(Player player)
-	{
-		ItemDrop.ItemData.SharedData tome = ObjectDB.instance.GetItemPrefab("ArmorFrostcallerTome_DO").GetComponent<ItemDrop>().m_itemData.m_shared;
-		StatusEffect blank = tome.m_equipStatusEffect;
-		tome.m_equipStatusEffect = ObjectDB.instance.GetStatusEffect(FrostTome);
-		_undo.Add(() => tome.m_equipStatusEffect = blank);
-		return GameFixture.Equip(player, "ArmorFrostcallerTome_DO");
-	}
+	/// <summary>Equips the Frostcaller tome, whose equip effect activates, +30 %, +3 max.</summary>
+	private static ItemDrop.ItemData EquipTome(Player player) => GameFixture.Equip(player, "ArmorFrostcallerTome_DO");
 
 	/// <summary>A local player with the tome: 1.3 progress a second, 10 a point, at most 4 points.</summary>
 	private Player GainingPlayer()

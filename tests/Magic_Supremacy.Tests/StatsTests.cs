@@ -45,6 +45,9 @@ public class StatsTests
 			player.UnequipItem(chest);
 			GameFixture.Equip(player, "ArmorStonecallerCape_DO"); // not listed
 			Assert.Equal((hp, stamina, eitr), Food(player));
+
+			GameFixture.Equip(player, "ArmorTotemcallerUtility_DO"); // listed through its equip effect
+			Assert.Equal((hp + 10f, stamina, eitr), Food(player));
 		});
 	}
 
@@ -114,7 +117,7 @@ public class StatsTests
 		Assert.EndsWith("\nHealth: <color=#f27979>+50</color>\n$skill_bloodmagic <color=orange>+20</color>",
 			TooltipTests.Tooltip("ArmorBloodcallerCape_DO"));
 		Assert.EndsWith("\nStamina: <color=#ffff80>+20</color>", TooltipTests.Tooltip("ArmorWindcallerCape_DO"));
-		Assert.EndsWith("\nEitr: <color=#8686ee>+15</color>", TooltipTests.Tooltip("ArmorFrostcallerChest_DO"));
+		Assert.Contains("\nEitr: <color=#8686ee>+15</color>\n\n$item_seteffect", TooltipTests.Tooltip("ArmorFrostcallerChest_DO"));
 		Assert.EndsWith("\n$se_max_carryweight: <color=orange>+20</color>", TooltipTests.Tooltip("ArmorMushroomcallerCape_DO"));
 		Assert.EndsWith("\n$se_adrenaline: <color=orange>+15%</color>", TooltipTests.Tooltip("ArmorFirecallerCape_DO"));
 		Assert.EndsWith("\n$item_armor: <color=orange>0</color>", TooltipTests.Tooltip("ArmorStonecallerCape_DO"));
