@@ -172,6 +172,7 @@ public class CombatTests2
 			player.SetHealth(health);
 			player.SetControls(Vector3.zero, true, true, false, false, false);
 			Engine.RunFrames(1);
+			Assert.Equal(starts, player.InAttack());
 			Assert.Equal(starts ? Mathf.Max(1f, health - 20f) : health, player.GetHealth());
 			Assert.Equal(flashes + (starts ? 0 : 1), Hud.instance.m_healthFlashCount);
 		}
