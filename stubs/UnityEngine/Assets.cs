@@ -66,16 +66,16 @@ namespace UnityEngine
 		{
 			if (!File.Exists(path)) return null;
 			var bundle = new AssetBundle { name = Path.GetFileName(path) };
-			var links = new List<Action>();
+			var links = new List<Action<AssetBundle>>();
 			foreach (string raw in File.ReadAllLines(path))
 			{
 				string line = raw.Trim();
 				if (line.Length == 0 || line.StartsWith("#")) continue;
 				string[] parts = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-				bundle.m_assets.Add(MakeAsset(parts[0], parts[1], parts.Skip(2).ToArray(), bundle, links));
+				bundle.m_assets.Add(MakeAsset(parts[0], parts[1], parts.Skip(2).ToArray(), links));
 			}
 			// Links are set once every asset is read, so an asset may name one further down.
-			foreach (Action link in links) link();
+			foreach (Action<AssetBundle> link in links) link(bundle);
 			s_loaded.Add(bundle);
 			return bundle;
 		}
@@ -87,7 +87,7 @@ namespace UnityEngine
 				.FirstOrDefault(t => t != null)
 				?? throw new InvalidDataException($"Unknown asset kind '{name}'");
 
-		private static Object MakeAsset(string name, string kind, string[] components, AssetBundle bundle, List<Action> links)
+		private static Object MakeAsset(string name, string kind, string[] components, List<Action<AssetBundle>> links)
 		{
 			switch (kind)
 			{
@@ -105,7 +105,7 @@ namespace UnityEngine
 						Component c = go.GetComponent(type) ?? go.AddComponent(type);
 						if (type == typeof(MeshRenderer) && ((Renderer)c).sharedMaterials.Length == 0)
 							((Renderer)c).sharedMaterials = new[] { new Material(new Shader { name = "Standard" }) { name = name + "_mat" } };
-						if (kv.Length == 2) SetPath(c, path.Skip(1).ToArray(), kv[1], bundle, links);
+						if (kv.Length == 2) SetPath(c, path.Skip(1).ToArray(), kv[1], links);
 					}
 					return go;
 				default:
@@ -115,7 +115,7 @@ namespace UnityEngine
 			}
 		}
 
-		private static void SetPath(object target, string[] path, string value, AssetBundle bundle, List<Action> links)
+		private static void SetPath(object target, string[] path, string value, List<Action<AssetBundle>> links)
 		{
 			for (int i = 0; i < path.Length; i++)
 			{
@@ -123,7 +123,7 @@ namespace UnityEngine
 				if (i == path.Length - 1 && value.StartsWith("@"))
 				{
 					object owner = target;
-					links.Add(() => f.SetValue(owner, bundle.LoadAsset(value.Substring(1))));
+					links.Add(bundle => f.SetValue(owner, bundle.LoadAsset(value.Substring(1))));
 				}
 				else if (i == path.Length - 1)
 				{
