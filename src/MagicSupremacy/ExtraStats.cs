@@ -1077,9 +1077,9 @@ namespace MagicSupremacy
                     if (string.IsNullOrEmpty(extraBlock))
                         return;
 
-                    // If the block starts with "\n" and the SE text already ends with one, strip it
-                    // once so we don't get double newlines; otherwise keep it to start a new line.
-                    if (extraBlock.StartsWith("\n") && (__result ?? "").EndsWith("\n"))
+                    // If the block starts with "\n" and the SE text is empty or already ends with one,
+                    // strip it once so we don't get a blank line; otherwise keep it to start a new line.
+                    if (extraBlock.StartsWith("\n") && (string.IsNullOrEmpty(__result) || __result.EndsWith("\n")))
                     {
                         extraBlock = extraBlock.Substring(1);
                     }

@@ -123,6 +123,7 @@ public class StatsTests
 		Assert.EndsWith("\n$item_armor: <color=orange>0</color>", TooltipTests.Tooltip("ArmorStonecallerCape_DO"));
 
 		Assert.Equal("Blood pact\nHealth: <color=#f27979>+50</color>", Described("SE_BloodcallerBuff_DO"));
+		Assert.Equal("Health: <color=#f27979>+50</color>", TooltipTests.Effect("SE_BloodcallerBuff_DO").GetTooltipString());
 		Assert.EndsWith("max bonus</color>: <color=#00E0C6>+1</color>\nStamina: <color=#ffff80>+15</color>", Described("SE_WindcallerUtility_DO"));
 		Assert.Equal("Blood pact\n", Described("SE_BloodcallerHeal_DO"));
 
