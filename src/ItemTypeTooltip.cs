@@ -151,10 +151,10 @@ public static class ItemTypeTooltip
             return Utils.GetPrefabName(item.m_dropPrefab.name);
         }
 
-        // Fallback: try resolve prefab via item name (usually same name as prefab).
+        // Fallback: find the item prefab whose shared data carries the same m_name token.
         if (item.m_shared != null && !string.IsNullOrEmpty(item.m_shared.m_name))
         {
-            var go = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item.m_shared.m_name) : null;
+            var go = ObjectDB.instance != null ? ObjectDB.instance.m_items.Find(p => p != null && p.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_name == item.m_shared.m_name) : null;
             if (go != null)
             {
                 return Utils.GetPrefabName(go.name);

@@ -296,6 +296,9 @@ public static class LivingContainerSpawner
     private static readonly List<ZDO> _emptyWatcherZdos = new List<ZDO>(256);
 
     private static readonly List<ZDO> PurgeZdos = new List<ZDO>(256);
+    // The full scans (world rescan, authoritative count, destroy scan) fill their own list, so they
+    // never wipe what the incremental TTL purge has gathered between frames.
+    private static readonly List<ZDO> ScanZdos = new List<ZDO>(256);
 
     private static float _emptyWatcherNextRunTime = 0f;
 
@@ -1025,9 +1028,10 @@ public static class LivingContainerSpawner
         // 전용 서버에서는 1m 위에서 아래로 단단한 바닥을 다시 찾는다
         Vector3 settledPoint = groundPoint;
         // On a dedicated server the point is re-settled by casting 8 m down from 1 m above it, to
-        // land on a collider rather than the raw generated height.
-        if (SafeIsDedicated())
-            TryFindSolidBelow(groundPoint + Vector3.up * 1.0f, 8f, out settledPoint);
+        // land on a collider rather than the raw generated height. With no collider below, the
+        // generated height is kept.
+        if (SafeIsDedicated() && !TryFindSolidBelow(groundPoint + Vector3.up * 1.0f, 8f, out settledPoint))
+            settledPoint = groundPoint;
 
         if ((def.Biomes & Heightmap.Biome.Mistlands) != 0)
         {
@@ -1274,8 +1278,10 @@ public static class LivingContainerSpawner
 
     private static bool IsMistlandsSpawnSpaceBlocked(Vector3 groundPoint)
     {
-        Vector3 start = groundPoint + Vector3.up * MistlandsCeilingCheckStart;
-        Vector3 end = start + Vector3.up * MistlandsHeadroomHeight;
+        // The lower sphere sits a radius above the check start, so the capsule stays clear of the
+        // ground it stands on.
+        Vector3 start = groundPoint + Vector3.up * (MistlandsCeilingCheckStart + MistlandsHeadroomRadius);
+        Vector3 end = groundPoint + Vector3.up * (MistlandsCeilingCheckStart + MistlandsHeadroomHeight);
 
         // The first capsule is a cheap early out. Only when the full 2.2 m column above the point
         // hits something are the five offset capsules tested, and three or more hits mark the spot
@@ -1307,8 +1313,8 @@ public static class LivingContainerSpawner
 
     private static bool IsMistlandsSpawnSpaceBlocked_Local(Vector3 groundPoint)
     {
-        Vector3 start = groundPoint + Vector3.up * 0.20f;
-        Vector3 end = start + Vector3.up * 1.85f;
+        Vector3 start = groundPoint + Vector3.up * (0.20f + 0.30f);
+        Vector3 end = groundPoint + Vector3.up * (0.20f + 1.85f);
 
         // This variant uses a thinner (0.30 m) and shorter (1.85 m) column. All five capsules must
         // hit before the spot counts as blocked, so it rejects far fewer spots than the
@@ -1398,7 +1404,7 @@ public static class LivingContainerSpawner
                 continue;
 
             int state = 0;
-            PurgeZdos.Clear();
+            ScanZdos.Clear();
 
             bool done = false;
             int guard = 0;
@@ -1409,7 +1415,7 @@ public static class LivingContainerSpawner
                 // calls, so a sector count that never finishes cannot hang the frame.
                 while (!done && guard < 10000)
                 {
-                    done = ZDOMan.instance.GetAllZDOsWithPrefabIterative(def.Prefab, PurgeZdos, ref state);
+                    done = ZDOMan.instance.GetAllZDOsWithPrefabIterative(def.Prefab, ScanZdos, ref state);
                     guard++;
                 }
             }
@@ -1417,15 +1423,15 @@ public static class LivingContainerSpawner
             {
                 // Global scan 실패 시: Loaded registry fallback (월드 순회/FindObjects 없음)
                 EnsureWorldCounts_LoadedFallback();
-                PurgeZdos.Clear();
+                ScanZdos.Clear();
                 LogPerf($"WorldCounts RESCAN_FALLBACK reason={reason} note=iterativeFailed");
                 return;
             }
 
             int alive = 0;
-            for (int z = 0; z < PurgeZdos.Count; z++)
+            for (int z = 0; z < ScanZdos.Count; z++)
             {
-                ZDO zdo = PurgeZdos[z];
+                ZDO zdo = ScanZdos[z];
                 if (zdo == null)
                     continue;
 
@@ -1440,10 +1446,10 @@ public static class LivingContainerSpawner
             WorldCounts[def.Prefab] = alive;
 
             prefabCount++;
-            scannedZdoCount += PurgeZdos.Count;
+            scannedZdoCount += ScanZdos.Count;
         }
 
-        PurgeZdos.Clear();
+        ScanZdos.Clear();
 
         LogPerf($"WorldCounts RESCAN_OK reason={reason} prefabs={prefabCount} scannedZdos={scannedZdoCount}");
     }
@@ -1495,7 +1501,7 @@ public static class LivingContainerSpawner
             return cached;
 
         int state = 0;
-        PurgeZdos.Clear();
+        ScanZdos.Clear();
 
         bool done = false;
         int guard = 0;
@@ -1503,7 +1509,7 @@ public static class LivingContainerSpawner
         {
             while (!done && guard < 10000)
             {
-                done = ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefabName, PurgeZdos, ref state);
+                done = ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefabName, ScanZdos, ref state);
                 guard++;
             }
         }
@@ -1514,14 +1520,14 @@ public static class LivingContainerSpawner
             NextAuthoritativeCountCheckTime[prefabName] = now + AuthoritativeCountRefreshInterval_Seconds;
             int fallback = cached;
             LogPerf($"WorldCounts AUTHORITATIVE_FALLBACK prefab={prefabName} cached={fallback} note=iterativeFailed");
-            PurgeZdos.Clear();
+            ScanZdos.Clear();
             return fallback;
         }
 
         int alive = 0;
-        for (int i = 0; i < PurgeZdos.Count; i++)
+        for (int i = 0; i < ScanZdos.Count; i++)
         {
-            ZDO zdo = PurgeZdos[i];
+            ZDO zdo = ScanZdos[i];
             if (zdo == null)
                 continue;
 
@@ -1531,7 +1537,7 @@ public static class LivingContainerSpawner
                 alive++;
         }
 
-        PurgeZdos.Clear();
+        ScanZdos.Clear();
 
         WorldCounts[prefabName] = alive;
         NextAuthoritativeCountCheckTime[prefabName] = now + AuthoritativeCountRefreshInterval_Seconds;
@@ -1766,7 +1772,7 @@ public static class LivingContainerSpawner
                 continue;
 
             int state = 0;
-            PurgeZdos.Clear();
+            ScanZdos.Clear();
 
             bool done = false;
             int guard = 0;
@@ -1774,22 +1780,22 @@ public static class LivingContainerSpawner
             {
                 while (!done && guard < 10000)
                 {
-                    done = ZDOMan.instance.GetAllZDOsWithPrefabIterative(def.Prefab, PurgeZdos, ref state);
+                    done = ZDOMan.instance.GetAllZDOsWithPrefabIterative(def.Prefab, ScanZdos, ref state);
                     guard++;
                 }
             }
             catch
             {
-                PurgeZdos.Clear();
+                ScanZdos.Clear();
                 continue;
             }
 
             scannedPrefabs++;
-            scannedZdos += PurgeZdos.Count;
+            scannedZdos += ScanZdos.Count;
 
-            for (int z = 0; z < PurgeZdos.Count; z++)
+            for (int z = 0; z < ScanZdos.Count; z++)
             {
-                ZDO zdo = PurgeZdos[z];
+                ZDO zdo = ScanZdos[z];
                 if (zdo == null)
                     continue;
 
@@ -1811,7 +1817,7 @@ public static class LivingContainerSpawner
                 TryDestroyKilledRikoFromZdo(zdo, def.Prefab, nowS, "ScheduledDestroy due");
             }
 
-            PurgeZdos.Clear();
+            ScanZdos.Clear();
         }
 
         LogPerf($"DestroyScan tick interval={Riko_DestroyScanInterval_Seconds:0.0} " +

@@ -381,8 +381,8 @@ public static class RandomSpeakUpgrade
 
     /// <summary>
     /// Without inversion, speech is allowed when m_minTOD ≤ dayFraction ≤ m_maxTOD; for example,
-    /// 0.25–0.75 allows 0.5. Inverted, it is allowed when m_maxTOD ≤ dayFraction ≤ m_minTOD. Both
-    /// bounds are inclusive.
+    /// 0.25–0.75 allows 0.5, with both bounds inclusive. Inverted, it is allowed outside that
+    /// window: dayFraction < m_minTOD or dayFraction > m_maxTOD.
     /// </summary>
     private static bool IsTimeAllowed(RandomSpeak rs, float dayFraction)
     {
@@ -392,7 +392,7 @@ public static class RandomSpeakUpgrade
         }
         else
         {
-            return !(dayFraction > rs.m_minTOD) && !(dayFraction < rs.m_maxTOD);
+            return dayFraction < rs.m_minTOD || dayFraction > rs.m_maxTOD;
         }
     }
 }

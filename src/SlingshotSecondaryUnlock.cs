@@ -170,13 +170,13 @@ internal static class SSU_Util
     public static void CallUpdateWeaponLoading(Player p, ItemDrop.ItemData weapon, float dt)
     {
         if (p == null || MI_UpdateWeaponLoading == null) return;
-        try { MI_UpdateWeaponLoading.Invoke(p, new object[] { weapon, dt }); } catch { }
+        try { MI_UpdateWeaponLoading.Invoke(p, new object[] { weapon, dt }); } catch (TargetInvocationException ex) { throw ex.InnerException ?? ex; }
     }
 
     public static void CallUpdateAttackBowDraw(Player p, ItemDrop.ItemData weapon, float dt)
     {
         if (p == null || MI_UpdateAttackBowDraw == null) return;
-        try { MI_UpdateAttackBowDraw.Invoke(p, new object[] { weapon, dt }); } catch { }
+        try { MI_UpdateAttackBowDraw.Invoke(p, new object[] { weapon, dt }); } catch (TargetInvocationException ex) { throw ex.InnerException ?? ex; }
     }
 
     /// <summary>

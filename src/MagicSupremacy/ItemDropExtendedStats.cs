@@ -72,10 +72,9 @@ namespace MagicSupremacy
 
         private static void LogError(string msg)
         {
-            // Errors are also gated by Enabled, so with Enabled false every exception caught in
-            // these patches is dropped without output.
-            if (DevLog.Enabled)
-                Debug.LogError("[ItemDropExtendedStats] " + msg);
+            // Errors are not gated by the dev switches, so every exception caught in these
+            // patches is written.
+            Debug.LogError("[ItemDropExtendedStats] " + msg);
         }
         #endregion
 
@@ -736,7 +735,7 @@ namespace MagicSupremacy
                         Vector3 mod = entry.VectorValue;
 
                         // Tooltip for Y-axis (jump height), X+Z (jump length) are independent
-                        if (mod.y != 0f && mod.y != 1f && mod.y > -1f && mod.x > -1f)
+                        if (mod.y != 0f && mod.y > -1f)
                         {
                             sb.AppendFormat("\n$se_jumpheight: <color=orange>{0}%</color>",
                                 (mod.y * 100f).ToString("+0;-0"));

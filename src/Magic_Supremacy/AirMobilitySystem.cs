@@ -452,8 +452,8 @@ namespace Magic_Supremacy
 
         /// <summary>
         /// Checks run in order: eligibility, then resources, then the mode itself. SecondJumpUsed
-        /// is set only when the mode reports success, so a dash refused for wall proximity leaves
-        /// the second jump available.
+        /// is set and the resources spent only when the mode reports success, so a dash refused
+        /// for wall proximity leaves the second jump available and costs nothing.
         /// </summary>
         public static bool TryUseAirMobility(Player player, bool jumpPressedThisFrame)
         {
@@ -488,8 +488,6 @@ namespace Magic_Supremacy
                 return false;
             }
 
-            ConsumeResources(player, def);
-
             bool applied = false;
 
             // A Mode without a case here leaves applied false.
@@ -509,6 +507,7 @@ namespace Magic_Supremacy
 
             if (applied)
             {
+                ConsumeResources(player, def);
                 state.SecondJumpUsed = true;
 
                 Log(true,

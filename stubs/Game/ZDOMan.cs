@@ -1,6 +1,7 @@
 // Stand-in for the game's ZDOMan: the ZDOs of the world by id. Made by ZNet.Awake; one session id
 // per manager; the ZDOs it makes are owned by that session.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class ZDOMan
@@ -43,18 +44,21 @@ public class ZDOMan
 	}
 
 	/// <summary>
-	/// Adds the ZDOs of the named prefab to the list. The world is one sector here, so the first
-	/// call (index 0) adds them all and every call answers true: done.
+	/// Adds the ZDOs of the named prefab in the sector at index to the list and moves index on; true
+	/// once every sector is read. The sectors are the 64 m zones that hold a ZDO, in order.
 	/// </summary>
 	public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
 	{
-		if (index > 0) return true;
+		List<(int, int)> sectors = m_objectsByID.Values.Select(Sector).Distinct().OrderBy(s => s).ToList();
+		if (index >= sectors.Count) return true;
 		int hash = prefab.GetStableHashCode();
 		foreach (ZDO zdo in m_objectsByID.Values)
-			if (zdo.m_prefab == hash) zdos.Add(zdo);
-		index++;
-		return true;
+			if (zdo.m_prefab == hash && Sector(zdo) == sectors[index]) zdos.Add(zdo);
+		return ++index >= sectors.Count;
 	}
+
+	private static (int, int) Sector(ZDO zdo)
+		=> ((int)System.MathF.Floor(zdo.m_position.x / 64f), (int)System.MathF.Floor(zdo.m_position.z / 64f));
 
 	/// <summary>Called by ZNet.OnDestroy: the world is gone.</summary>
 	public void ShutDown()

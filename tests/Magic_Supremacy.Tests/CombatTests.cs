@@ -82,7 +82,7 @@ public class CombatTests
 	[Theory]
 	[InlineData(0f, 100f, 73.3f)]   // open air: the full 11 m in 0.15 s
 	[InlineData(5f, 100f, 25.2f)]   // a wall 5 m ahead: up to the wall less the capsule and the buffer
-	[InlineData(1f, 100f, 5f)]      // a wall 1 m ahead: refused (the eitr is taken before the wall is looked for)
+	[InlineData(1f, 100f, 5f)]      // a wall 1 m ahead: refused, and the eitr kept
 	[InlineData(0f, 10f, 5f)]       // too little eitr: refused
 	public void StormcallerAirDashGoesForwardUpToAWallAndSpendsEitr(float wallAhead, float eitr, float speedAfter)
 	{
@@ -96,7 +96,7 @@ public class CombatTests
 			player.m_body.linearVelocity = new Vector3(0f, -2f, 5f);
 			PressJump(player);
 			Assert.Equal(speedAfter, player.m_body.linearVelocity.z, 0.1f);
-			Assert.Equal(eitr >= 20f ? 80f : eitr, player.GetEitr());
+			Assert.Equal(speedAfter > 5f ? 80f : eitr, player.GetEitr());   // spent only by a dash
 		}
 		finally
 		{

@@ -163,6 +163,22 @@ public class RikoTests
 	}
 
 	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void OnAHostAndADedicatedServerRikosSpawnOnOpenMistlandsGround(bool dedicated)
+	{
+		using var world = new World(_game, Heightmap.Biome.Mistlands, "Riko - Mistlands");
+		world.Set("Riko - Mistlands", "Spawn Max In World", 1);
+		_game.Net.m_isDedicated = dedicated;
+		try
+		{
+			Engine.RunFrames(60, 0.5f);
+			Assert.Equal(World.Ground, World.Rikos.Single().transform.position.y, 0.1f);
+		}
+		finally { _game.Net.m_isDedicated = false; }
+	}
+
+	[Theory]
 	[InlineData("water")]
 	[InlineData("ocean")]
 	[InlineData("altitude")]
@@ -278,17 +294,23 @@ public class RikoTests
 	}
 
 	[Fact]
-	public void AnUnloadedRikoIsPurgedOnceItIsTwentyMinutesOldAndUnseen()
+	public void UnloadedRikosArePurgedOnceTheyAreTwentyMinutesOldAndUnseen()
 	{
-		// The player is in a biome without Riko, far from it.
+		// The player is in a biome without Riko, far from them. Two lie in other sectors, which the
+		// purge reads a frame each, while a loaded one at home keeps the destroy scan running.
 		using var world = new World(_game, Heightmap.Biome.None, hot: false);
-		GameObject riko = World.Load(World.Home + new Vector3(150f, 0f, 0f));
-		ZDO zdo = ZdoOf(riko);
-		Object.DestroyImmediate(riko);
+		World.Load(World.Home);
+		List<ZDO> zdos = new[] { -300f, 150f }.Select(x =>
+		{
+			GameObject riko = World.Load(World.Home + new Vector3(x, 0f, 0f));
+			ZDO zdo = ZdoOf(riko);
+			Object.DestroyImmediate(riko);
+			return zdo;
+		}).ToList();
 		Engine.RunFrames(300, 2f);
-		Assert.True(zdo.IsValid());
-		Engine.RunFrames(375, 2f);
-		Assert.False(zdo.IsValid());
+		Assert.All(zdos, zdo => Assert.True(zdo.IsValid()));
+		for (int i = 0; i < 375 && zdos.All(zdo => zdo.IsValid()); i++) Engine.RunFrame(2f);
+		Assert.All(zdos, zdo => Assert.False(zdo.IsValid()));   // both in the same pass
 	}
 
 	[Fact]
