@@ -58,7 +58,7 @@ public class ZDOMan
 	}
 
 	private static (int, int) Sector(ZDO zdo)
-		=> ((int)System.MathF.Floor(zdo.m_position.x / 64f), (int)System.MathF.Floor(zdo.m_position.z / 64f));
+		=> ((int)Mathf.Floor(zdo.m_position.x / 64f), (int)Mathf.Floor(zdo.m_position.z / 64f));
 
 	/// <summary>Called by ZNet.OnDestroy: the world is gone.</summary>
 	public void ShutDown()
